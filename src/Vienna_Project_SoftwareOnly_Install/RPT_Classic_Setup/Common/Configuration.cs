@@ -525,17 +525,17 @@ namespace CMRC
 				try
 				{
 					Utils.VerifyNETFramework(_variables[IIS_SERVER].ToString(), v);
-					UpdateFile(Path.Combine(websourcepath, @"web.config"), repValidateReq, @"<pages validateRequest=""true"" />");
+					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repValidateReq, @"<pages validateRequest=""true"" />");
 				}
 				catch
 				{
-					UpdateFile(Path.Combine(websourcepath, @"web.config"), repValidateReq, @"");
+					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repValidateReq, @"");
 				}
 
 				if (_variables[APP_CODE] == "JSharp")
-					UpdateFile(Path.Combine(websourcepath, @"web.config"), repCodeLang, @"defaultLanguage=""VJ#""");
+					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repCodeLang, @"defaultLanguage=""VJ#""");
 				else
-					UpdateFile(Path.Combine(websourcepath, @"web.config"), repCodeLang, @"");
+					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repCodeLang, @"");
 			}
 			catch (Exception ex)
 			{
