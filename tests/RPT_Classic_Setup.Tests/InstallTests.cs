@@ -28,6 +28,7 @@ namespace CMRC.Tests
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "registry"));
 		}
 
+		// Mono's registry, reached through here so that MONO_REGISTRY_PATH is set first
 		public static RegistryKey LocalMachine
 		{
 			get { return Registry.LocalMachine; }
