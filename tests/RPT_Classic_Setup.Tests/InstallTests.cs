@@ -125,7 +125,7 @@ namespace CMRC.Tests
 			string dir = Path.Combine(Installer.Dir, "db");
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(Path.Combine(dir, "CreateDB.sql"), "CREATE DATABASE [~~##RPTStarterKitDB##~~]\nGO\nUSE [~~##RPTStarterKitDB##~~]\nGO\n" +
-				"EXEC sp_addlogin N'~~##RPTStarterKitUser##~~', N'~~##RPTUserPWD##~~'\nGO\n");
+				"EXEC sp_addlogin N'~~##RPTStarterKitUser##~~', N'~~##RPTUserPWD##~~'\n"); // the last batch has no GO
 			string[] args = { "INSTALL_OPTION=DB", "DB_FILES_DIR=" + dir, "DB_SERVER=" + dbServer, "DB_NAME=Reports", "DB_OWNER_LOGIN=rptowner", "DB_OWNER_PWD=ownerpw",
 				"SQL_ADMIN_USER=sa", "SQL_ADMIN_PWD=adminpw" };
 			return Concat(args, more);
@@ -161,12 +161,14 @@ namespace CMRC.Tests
 		public void WebWritesWebConfigAndCreatesTheVirtualDirectory()
 		{
 			NETFramework(true);
-			Assert.Equal(0, Installer.Run(Web("WEB", "Reports", "ASP_IMPERSONATE_ID=rptweb", "ASP_IMPERSONATE_PWD=webpw")));
+			Assert.Equal(0, Installer.Run(Web("WEB", "Reports", "DB_OWNER_PWD=owner\"&<pw", "ASP_IMPERSONATE_ID=rptweb", "ASP_IMPERSONATE_PWD=web\"&<pw")));
 			Assert.True(File.Exists(Path.Combine(App, "images", "logo.gif")));
 			string config = File.ReadAllText(Path.Combine(App, "Web.config"));
-			new XmlDocument().LoadXml(config);
-			Assert.Contains(@"<add key=""ConnectionString"" value=""Data Source=127.0.0.1,1433;User Id=rptowner;Password=ownerpw;Initial Catalog=Reports;"" />", config);
-			Assert.Contains(@"<identity impersonate=""true"" userName=""rptweb"" password=""webpw"" />", config);
+			XmlDocument webConfig = new XmlDocument();
+			webConfig.LoadXml(config);
+			Assert.Equal("Data Source=127.0.0.1,1433;User Id=rptowner;Password=owner\"&<pw;Initial Catalog=Reports;",
+				webConfig.SelectSingleNode("/configuration/appSettings/add[@key='ConnectionString']/@value").Value);
+			Assert.Contains(@"<identity impersonate=""true"" userName=""rptweb"" password=""web&quot;&amp;&lt;pw"" />", config);
 			Assert.Contains(@"<pages validateRequest=""true"" />", config);
 			Assert.DoesNotContain("~~##", config);
 			Assert.Equal(App, VirtualDirectory("Reports").GetAttribute("Path"));
@@ -191,7 +193,7 @@ namespace CMRC.Tests
 			int result = 0;
 			string batches = Installer.WithSqlServer(dbServer => Installer.Run(Db(dbServer)), out result);
 			Assert.Equal(0, result);
-			Assert.Equal("Select * from sysservers\nGO\nCREATE DATABASE [Reports]\nGO\n\nUSE [Reports]\nGO\n\nEXEC sp_addlogin N'rptowner', N'ownerpw'\nGO\n",
+			Assert.Equal("Select * from sysservers\nGO\nCREATE DATABASE [Reports]\nGO\n\nUSE [Reports]\nGO\n\nEXEC sp_addlogin N'rptowner', N'ownerpw'\n\nGO\n",
 				batches.Replace("\r\n", "\n"));
 			Assert.Equal(new string[] { "CreateDB.sql" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(Installer.Dir, "db")), Path.GetFileName));
 		}

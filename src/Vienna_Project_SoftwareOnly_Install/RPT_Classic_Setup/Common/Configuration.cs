@@ -365,6 +365,12 @@ namespace CMRC
 				Utils.Log(ex);
 				throw ex;
 			}
+			finally
+			{
+				// the temporary share of a remote install is not left open, whatever the option
+				if (Utils.shareCreated)
+					Utils.DeleteShare(cmdArgs[IIS_SERVER], _tempShareName);
+			}
 		} // Config
 
 
@@ -506,7 +512,7 @@ namespace CMRC
 			string repValidateReq = "~~##RPTValidateReq##~~";
 			string repCodeLang = "~~##RPTCodeLang##~~";
 
-			string outCon = "add key=\"ConnectionString\" value=\"" + conString + "\"";
+			string outCon = "add key=\"ConnectionString\" value=\"" + SecurityElement.Escape(conString) + "\"";
 			string outImp = "identity impersonate=\"true\" userName=\"{0}\" password=\"{1}\"";
 
 			try
@@ -516,7 +522,7 @@ namespace CMRC
 				if (id == null || id == string.Empty)
 					outImp = @"identity impersonate=""false""";
 				else
-					outImp = string.Format(outImp, id, pwd);
+					outImp = string.Format(outImp, SecurityElement.Escape(id), SecurityElement.Escape(pwd));
 
 				UpdateFile(Path.Combine(websourcepath, @"Web.config"), repImp, outImp);
 

@@ -158,6 +158,11 @@ namespace CMRC
 						cmd.ExecuteNonQuery();
 						sql = sql.Remove(0, sql.IndexOf("\nGO") + 3);
 					}
+					if (sql.Trim() != string.Empty)
+					{
+						cmd.CommandText = sql;
+						cmd.ExecuteNonQuery();
+					}
 				}
 				catch (Exception ex)
 				{
