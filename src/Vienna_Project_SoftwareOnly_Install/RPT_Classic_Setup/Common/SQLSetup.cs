@@ -142,8 +142,7 @@ namespace CMRC
 
 		public static void RunSql(string sql, string DbServer, string saLogin, string saPwd)
 		{
-			String strConn = SQL_AUTH_CONNECTION;
-			SqlConnection cn = new SqlConnection(string.Format(strConn, DbServer, saLogin, saPwd, "master"));
+			SqlConnection cn = new SqlConnection(string.Format(SQL_AUTH_CONNECTION, DbServer, saLogin, saPwd, "master"));
 			
 			SqlCommand cmd = new SqlCommand(sql, cn);
 		
