@@ -477,7 +477,7 @@ namespace CMRC
 				CopyFilesAndCreateDirs(webFilesSourcePath, webMiscSourcePath, copyTarget);
 
 				UpdateWebConfig(copyTarget, webMiscSourcePath, _webConnectionString, 
-					_variables[ASP_IMPERSONATE_ID].ToString(), 
+					_variables[ASP_IMPERSONATE_ID], 
 					_variables[ASP_IMPERSONATE_PWD]);
 
 				// create virtual directory
@@ -530,7 +530,7 @@ namespace CMRC
 
 				try
 				{
-					Utils.VerifyNETFramework(_variables[IIS_SERVER].ToString(), v);
+					Utils.VerifyNETFramework(_variables[IIS_SERVER], v);
 					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repValidateReq, @"<pages validateRequest=""true"" />");
 				}
 				catch
