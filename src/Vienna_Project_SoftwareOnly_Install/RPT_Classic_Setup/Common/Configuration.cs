@@ -375,7 +375,7 @@ namespace CMRC
 
 
 		void InstallDBComponents(string dbFilesSourcePath, 
-			string dbServer, string dbInstance, 
+			string dbServer, string dbName, 
 			string saUser, string saPwd, 
 			string dbOwnerLogin, string dbOwnerPwd, bool enableJob)
 		{
@@ -396,7 +396,7 @@ namespace CMRC
 			// give post processing file new names, copy into SQL Source folder
 			try
 			{
-				Utils.Log(string.Format(@"Start Installing Database: {0}.{1} ...", dbServer, dbInstance));
+				Utils.Log(string.Format(@"Start Installing Database: {0}.{1} ...", dbServer, dbName));
 				for (int i = 0; i < inFiles.Length; i++)
 				{
 					files[i] = Guid.NewGuid().ToString() + inFiles[i];
@@ -405,7 +405,7 @@ namespace CMRC
 					string to = Path.Combine(dbFilesSourcePath, files[i]);
 					File.Copy(from, to, true);
 
-					UpdateFile(to, "~~##RPTStarterKitDB##~~", dbInstance);
+					UpdateFile(to, "~~##RPTStarterKitDB##~~", dbName);
 					UpdateFile(to, "~~##RPTStarterKitUser##~~", dbOwnerLogin);
 					UpdateFile(to, "~~##RPTUserPWD##~~", dbOwnerPwd);
 				}
@@ -503,7 +503,7 @@ namespace CMRC
 		} // InstallWebComponents
 		
 
-		void UpdateWebConfig(string websourcepath, string miscpath, string conString, string id, string pwd)
+		void UpdateWebConfig(string copyTarget, string miscpath, string conString, string id, string pwd)
 		{
 			Utils.Log("Updating web.config...");
 			string searchCon = "webcopy.config";
@@ -517,31 +517,31 @@ namespace CMRC
 
 			try
 			{
-				File.Copy(Path.Combine(miscpath, searchCon), Path.Combine(websourcepath, @"Web.config"),  true);
-				UpdateFile(Path.Combine(websourcepath, @"Web.config"), repCon, outCon);
+				File.Copy(Path.Combine(miscpath, searchCon), Path.Combine(copyTarget, @"Web.config"),  true);
+				UpdateFile(Path.Combine(copyTarget, @"Web.config"), repCon, outCon);
 				if (id == null || id == string.Empty)
 					outImp = @"identity impersonate=""false""";
 				else
 					outImp = string.Format(outImp, SecurityElement.Escape(id), SecurityElement.Escape(pwd));
 
-				UpdateFile(Path.Combine(websourcepath, @"Web.config"), repImp, outImp);
+				UpdateFile(Path.Combine(copyTarget, @"Web.config"), repImp, outImp);
 
 				Version v = new Version(1, 1, 4322);
 
 				try
 				{
 					Utils.VerifyNETFramework(_variables[IIS_SERVER], v);
-					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repValidateReq, @"<pages validateRequest=""true"" />");
+					UpdateFile(Path.Combine(copyTarget, @"Web.config"), repValidateReq, @"<pages validateRequest=""true"" />");
 				}
 				catch
 				{
-					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repValidateReq, @"");
+					UpdateFile(Path.Combine(copyTarget, @"Web.config"), repValidateReq, @"");
 				}
 
 				if (_variables[APP_CODE] == "JSharp")
-					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repCodeLang, @"defaultLanguage=""VJ#""");
+					UpdateFile(Path.Combine(copyTarget, @"Web.config"), repCodeLang, @"defaultLanguage=""VJ#""");
 				else
-					UpdateFile(Path.Combine(websourcepath, @"Web.config"), repCodeLang, @"");
+					UpdateFile(Path.Combine(copyTarget, @"Web.config"), repCodeLang, @"");
 			}
 			catch (Exception ex)
 			{
@@ -619,7 +619,7 @@ namespace CMRC
 			DirectoryEntry secdirectory = Utils.LocateWebsite(machine, website, vdir);
 			string app_path = (string)secdirectory.Properties["Path"][0];
 
-			string netFrameworkPath = Path.Combine(app_path, "web.config");
+			string webConfigPath = Path.Combine(app_path, "web.config");
             
             // Set the WMI options using the PutOptions object
 			PutOptions options = new PutOptions();
@@ -638,7 +638,7 @@ namespace CMRC
 				ManagementClass appSettings = new ManagementClass("appsettings");
 
 				//Find the application you want to change
-				string appPath = string.Format(@"file://" + Utils.FixPath(netFrameworkPath));
+				string appPath = string.Format(@"file://" + Utils.FixPath(webConfigPath));
 
 				//Create an ManagementObject for the path.
 				ManagementObject appSetting = appSettings.CreateInstance();
@@ -703,7 +703,7 @@ namespace CMRC
 			string networkRight = @"SeNetworkLogonRight";
 			string batchRight = @"SeBatchLogonRight";
 			string serviceRight = @"SeServiceLogonRight";
-			string iactiveLogonRight = @"SeDenyInteractiveLogonRight"; // right to log on locally
+			string denyInteractiveLogonRight = @"SeDenyInteractiveLogonRight"; // right to log on locally
 			try
 			{
 				Utils.CreateLocalUserAccount(targetServer, userLogin, userPwd);
@@ -711,7 +711,7 @@ namespace CMRC
 				Utils.Execute(ntrightsExe + serverParams + networkRight, targetServer, 0, false);
 				Utils.Execute(ntrightsExe + serverParams + batchRight, targetServer, 0, false);
 				Utils.Execute(ntrightsExe + serverParams + serviceRight, targetServer, 0, false);
-				Utils.Execute(ntrightsExe + serverParams + iactiveLogonRight, targetServer, 0, false);
+				Utils.Execute(ntrightsExe + serverParams + denyInteractiveLogonRight, targetServer, 0, false);
 
 			}
 			catch (Exception ex)
